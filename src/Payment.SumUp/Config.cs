@@ -6,6 +6,7 @@ namespace GarreMex.Payment.SumUp
 	{
 		public string ApiKey;
 		public string MerchantCode;
+		public string ApiUrl;
 		public bool Active;
 
 		private static Config _Default;

@@ -208,7 +208,7 @@ namespace GarreMex.Payment.SumUp
 		}
 
 		private static HttpRequestMessage GetAuthorizedRequest( string path, HttpMethod method ) =>
-			new( method, "https://api.sumup.com/v0.1/" + path )
+			new( method, ( Config.Default.ApiUrl ?? "https://api.sumup.com/v0.1/" ) + path )
 				{ Headers = { Authorization = new AuthenticationHeaderValue( "Bearer", Config.Default.ApiKey ) } };
 
 		#endregion

@@ -15,7 +15,7 @@ namespace GarreMex.Payment.SumUp
 				&& parameters[nameof( Config.MerchantCode )] is { } merchantCode
 				)
 			{
-				Config.Default = new Config { ApiKey = apiKey, MerchantCode = merchantCode, Active = true };
+				Config.Default = new Config { ApiKey = apiKey, MerchantCode = merchantCode, ApiUrl = parameters[nameof( Config.ApiUrl )], Active = true };
 			}
 
 			PaymentEngine.TestListen( parameters["listen"], new Gateway( ), null );
