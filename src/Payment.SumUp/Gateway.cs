@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
+using System.Web;
 using ACL.Net;
 using ACL.Sys;
 using Newtonsoft.Json;
@@ -85,7 +86,7 @@ namespace GarreMex.Payment.SumUp
 
 		private static string GetPaymentForm( string checkoutID, string returnUrl, string lang )
 		{
-			var submitUrl = returnUrl + $"&{CheckoutIDParam}=" + checkoutID;
+			var submitUrl = new Uri( returnUrl ).Query + $"&{CheckoutIDParam}=" + checkoutID;
 
 			System.Diagnostics.Trace.WriteLine( $"sumup getpaymentform {checkoutID} {submitUrl} {lang}" );
 
@@ -98,13 +99,13 @@ namespace GarreMex.Payment.SumUp
 				<script type="text/javascript">
 				  SumUpCard.mount({
 				    id: 'sumup-card',
-				    locale: '{{(String.IsNullOrEmpty(lang) ? GetLanguageString( Languages.en ) : lang)}}',
-				    checkoutId: '{{checkoutID}}',
+				    locale: '{{HttpUtility.JavaScriptStringEncode(String.IsNullOrEmpty(lang) ? GetLanguageString( Languages.en ) : lang)}}',
+				    checkoutId: '{{HttpUtility.JavaScriptStringEncode( checkoutID )}}',
 				    onResponse: function (type, body) {
 				      console.log('Type', type);
 				      console.log('Body', body);
 				      if ( type === 'success' || type ==='error' || type ==='fail' ) {
-				        var checkoutUrl = '{{submitUrl}}';
+				        var checkoutUrl = '{{HttpUtility.JavaScriptStringEncode( submitUrl )}}';
 				        console.log( 'goto ' + checkoutUrl );
 				        window.location.href = checkoutUrl;
 				      }

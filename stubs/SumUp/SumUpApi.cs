@@ -1,12 +1,7 @@
 // Stand-in for SumUp's checkout API (api.sumup.com/v0.1), which can't be reached from here.
 // Its PUT checkouts/{id} does the payment step of SumUp's card widget.
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

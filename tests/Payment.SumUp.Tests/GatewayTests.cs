@@ -1,10 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Net;
-using System.Net.Http;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Web;
 using Stubs.SumUp;
 using Xunit;
@@ -65,7 +60,7 @@ namespace GarreMex.Payment.SumUp.Tests
 					Headers = { Authorization = new( "Bearer", ApiKey ) },
 					Content = new StringContent( $$"""{ "payment_type": "card", "card": { "number": "{{card}}" } }""" ),
 				} );
-			return Get( Regex.Match( Read( Get( form ) ), "checkoutUrl = '(.+)'" ).Groups[1].Value );
+			return Get( form.Split( '?' )[0] + Regex.Unescape( Regex.Match( Read( Get( form ) ), "checkoutUrl = '(.+)'" ).Groups[1].Value ) );
 		}
 
 		[Fact]
@@ -104,7 +99,11 @@ namespace GarreMex.Payment.SumUp.Tests
 			var page = Read( Get( form ) );
 			Assert.Contains( $"checkoutId: '{id}'", page );
 			Assert.Contains( "locale: 'fr-FR'", page );
-			Assert.Matches( $"checkoutUrl = '{listen}callback\\?url=[^&']+&checkoutid={id}'", page );
+			Assert.Matches( $"checkoutUrl = '\\?url=[^\\\\']+\\\\u0026checkoutid={id}'", page );
+
+			page = Read( Get( listen + "callback?checkoutid=%27&lang=%27&returnurl=https://evil.example/%3Furl=x" ) );
+			Assert.DoesNotContain( "''", page );
+			Assert.Contains( "checkoutUrl = '?url=x\\u0026checkoutid=\\u0027'", page );
 		}
 
 		[Fact]
