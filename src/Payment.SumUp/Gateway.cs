@@ -130,12 +130,12 @@ namespace GarreMex.Payment.SumUp
 			if ( checkout != null )
 			{
 				var orderReference = checkout.checkout_reference;
-				var checkoutReference = checkout.Transactions?.FirstOrDefault( );
+				var transaction = checkout.Transactions?.FirstOrDefault( );
 
 				var info = new TransactionInfo
 				{
 					ID = orderReference,
-					TransactionID = checkoutReference?.transaction_code,
+					TransactionID = transaction?.transaction_code,
 					ProviderCode = this.ProviderCode,
 					State = checkout.status switch
 					{
