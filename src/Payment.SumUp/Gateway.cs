@@ -28,7 +28,7 @@ namespace GarreMex.Payment.SumUp
 
 		public TransactionResult StartPayment( StartPaymentRequest request )
 		{
-			var paymentMethodString = request.Info.PaymentMethod switch
+			_ = request.Info.PaymentMethod switch
 			{
 				PaymentMethod.CreditCard => "creditcard",
 				_ => throw new NotImplementedException(),
@@ -68,20 +68,16 @@ namespace GarreMex.Payment.SumUp
 
 			var language = GetLanguageString( request.Info.Language );
 
-			var url = request.CallbackUrl + '?' + CheckoutIDParam + '=' + checkoutID
+			return request.CallbackUrl + '?' + CheckoutIDParam + '=' + checkoutID
 				+ '&' + ReturnUrlParam + '=' + returnUrl
 				+ '&' + LanguageParam + '=' + language
 				+ '&' + "pm" + '=' + request.Info.PaymentMethod
 				;
-
-			return url;
 		}
 
 		private static string GetCheckoutID( StartPaymentRequest request )
 		{
-			var checkoutID = CreateCheckout( request.IdPayment, request.Info.Amount ).GetAwaiter().GetResult();
-
-			return checkoutID;
+			return CreateCheckout( request.IdPayment, request.Info.Amount ).GetAwaiter().GetResult();
 		}
 
 		private static string GetPaymentForm( string checkoutID, string returnUrl, string lang )
@@ -184,8 +180,7 @@ namespace GarreMex.Payment.SumUp
 			{
 				var result = await response.Content.ReadAsStringAsync( );
 				System.Diagnostics.Trace.WriteLine( result );
-				var ckout = JsonConvert.DeserializeObject<Checkout>( result );
-				return ckout.id;
+				return JsonConvert.DeserializeObject<Checkout>( result ).id;
 			}
 
 			var error = $"sumup create checkout failed: {response.StatusCode} {response.ReasonPhrase}";
