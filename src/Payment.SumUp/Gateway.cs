@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web;
 using ACL.Net;
-using ACL.Sys;
 using Newtonsoft.Json;
 
 using static System.Net.WebUtility;
